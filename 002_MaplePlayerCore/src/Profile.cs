@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace MaplePlayer.Core;
 
+public enum ProviderType { Xtream, M3u, Stalker }
+
 public sealed class Profile
 {
     /// <summary>
@@ -71,6 +73,17 @@ public sealed class Channel
     public string? UserAgent { get; set; }
 
     public override string ToString() => Name;
+}
+
+// One entry of a TV guide.
+public sealed class Programme
+{
+    public DateTimeOffset Start { get; set; }
+    public DateTimeOffset Stop { get; set; }
+    public string Title { get; set; } = "";
+    public string Description { get; set; } = "";
+
+    public bool IsOnAt(DateTimeOffset t) => Start <= t && t < Stop;
 }
 
 public sealed class Playlist
