@@ -12,7 +12,7 @@ namespace MaplePlayer.App
         /// <summary>
         /// Width of the channel-name column.
         /// </summary>
-        public const double NameColumn = 210;
+        public const double NameCell = 210;
         public static readonly TimeSpan Span = TimeSpan.FromHours(3);
 
         public static MaplePlayer.Core.EpgStore Epg { get; set; }
@@ -42,7 +42,7 @@ namespace MaplePlayer.App
         }
 
         internal static readonly Typeface Face = new(FontFamily.Default);
-        internal static readonly Typeface Bold = new(FontFamily.Default, fontWeight: FontWeight.SemiBold);
+        internal static readonly Typeface Bold = new(FontFamily.Default, weight: FontWeight.SemiBold);
         internal static readonly IBrush CellBrush = new SolidColorBrush(Color.Parse("#262832"));
         internal static readonly IBrush NowCellBrush = new SolidColorBrush(Color.Parse("#3A2A2E"));
         internal static readonly IBrush NameBrush = new SolidColorBrush(Color.Parse("#1A1B21"));

@@ -18,9 +18,9 @@ public sealed class Player : IDisposable
         // is located by the default search.
         var libDir = Path.Combine(AppContext.BaseDirectory, "libvlc", "win-x64");
         if (OperatingSystem.IsWindows() && File.Exists(Path.Combine(libDir, "libvlc.dll")))
-            Core.Initialize(libDir);
+            LibVLCSharp.Shared.Core.Initialize(libDir);
         else
-            Core.Initialize(null);
+            LibVLCSharp.Shared.Core.Initialize(null);
 
         vlc = new LibVLC(new[]
         {
