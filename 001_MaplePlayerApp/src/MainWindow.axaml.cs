@@ -31,7 +31,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         data = store.Load();
-        Video.MediaPlayer = player.MediaPlayer;
+        // The view hands its native window to the player once the window is open.
+        Opened += (_, _) => Video.MediaPlayer = player.MediaPlayer;
         VolumeSlider.Value = player.MediaPlayer.Volume = data.Volume;
         VolumeSlider.ValueChanged += (_, e) => player.MediaPlayer.Volume = data.Volume = (int)e.NewValue;
 
