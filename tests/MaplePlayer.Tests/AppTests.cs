@@ -51,7 +51,7 @@ internal static class Ui
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "maple-" + Guid.NewGuid())).FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-        var data = new AppData { LastProfileId = profiles[0].Id };
+        var data = new AppData { LastProfileId = profiles.FirstOrDefault()?.Id };
         data.Profiles.AddRange(profiles);
         new ProfileStore().Save(data);
     }
@@ -94,10 +94,12 @@ public class MainWindowTests
         await Ui.Until(() => Row(w, 0).IsPlaying);
         Assert.Equal(Row(w, 0).Channel.Key, GuideState.PlayingKey);
         await Ui.Until(() => Row(w, 0).HasNow);
+        w.Find<Slider>("VolumeSlider").Value = 40;
         w.Close();
 
         var again = await Open(4);
         Assert.True(Row(again, 1).IsFavourite);
+        Assert.Equal(40, again.Find<Slider>("VolumeSlider").Value);
         again.Find<ComboBox>("ProviderBox").SelectedIndex = 1;
         await Ui.Until(() => again.Find<TextBlock>("Status").Text == "4 channels");
         Assert.False(Row(again, 1).IsFavourite);
@@ -121,6 +123,54 @@ public class MainWindowTests
 
         w.Press(guideRow, 2);
         await Ui.Until(() => Row(w, 0).IsPlaying);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ProvidersDoneKeepsTheNewListAndDropsFavourites()
+    {
+        var (xtream, m3u) = (StandIn.Profile(ProviderType.Xtream), StandIn.Profile(ProviderType.M3u));
+        Ui.SaveProviders(xtream, m3u);
+        var data = new ProfileStore().Load();
+        data.Favourites[xtream.Id] = new() { "xc:101" };
+        new ProfileStore().Save(data);
+        var w = new MainWindow();
+        w.Show();
+        Assert.False(w.Find<TextBlock>("EmptyText").IsVisible);
+
+        w.Click("ProvidersButton");
+        await Ui.Until(() => w.OwnedWindows.Count == 1);
+        var providers = (ProvidersWindow)w.OwnedWindows[0];
+        providers.Click("DeleteButton");
+        await Ui.Until(() => providers.OwnedWindows.Count == 1);
+        providers.OwnedWindows[0].GetVisualDescendants().OfType<Button>().First(b => (string?)b.Content == "Yes").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Ui.Until(() => providers.OwnedWindows.Count == 0);
+        providers.Click("DoneButton");
+
+        await Ui.Until(() => w.Find<TextBlock>("Status").Text == "4 channels");
+        Assert.Equal(m3u.Id, ((Profile)w.Find<ComboBox>("ProviderBox").SelectedItem!).Id);
+        var saved = new ProfileStore().Load();
+        Assert.Equal((m3u.Id, m3u.Id), (saved.Profiles.Single().Id, saved.LastProfileId));
+        Assert.False(saved.Favourites.ContainsKey(xtream.Id));
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task WithoutProvidersAskForOneAndOpenAboutAndDonate()
+    {
+        Ui.SaveProviders();
+        var w = new MainWindow();
+        w.Show();
+        Assert.True(w.Find<TextBlock>("EmptyText").IsVisible);
+        foreach (var (button, title) in new[] { ("AboutButton", "About Maple Player"), ("DonateButton", "Donate") })
+        {
+            w.Click(button);
+            await Ui.Until(() => w.OwnedWindows.Count == 1);
+            var support = (SupportWindow)w.OwnedWindows[0];
+            Assert.Equal((title, title != "Donate"), (support.Title, support.Find<StackPanel>("AboutPanel").IsVisible));
+            support.Close();
+            await Ui.Until(() => w.OwnedWindows.Count == 0);
+        }
         w.Close();
     }
 }
