@@ -17,6 +17,7 @@ public sealed class StalkerSource : IProviderSource
     private const string MagUserAgent =
         "Mozilla/5.0 (QtEmbedded; U; Linux; C) AppleWebKit/533.3 (KHTML, like Gecko) MAG200 stbapp ver: 2 rev: 250 Safari/533.3";
     private const long MaxAnswerBytes = 64L * 1024 * 1024;
+    private const string Refused = "The portal refused this device. Check that the MAC address is the one your provider registered.";
 
     private readonly Profile profile;
     private string? token;
@@ -59,7 +60,7 @@ public sealed class StalkerSource : IProviderSource
         }
         catch (HttpRequestException ex) when (ex.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
-            throw new ProviderException("The portal refused this device. Check that the MAC address is the one your provider registered.");
+            throw new ProviderException(Refused);
         }
         using var doc = JsonDocument.Parse(text);
         if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("js", out var js))
@@ -72,7 +73,7 @@ public sealed class StalkerSource : IProviderSource
         token = null;
         var js = await Call("stb", "handshake", "&token=", ct).ConfigureAwait(false);
         token = js.Str("token").NullIfEmpty()
-                ?? throw new ProviderException("The portal refused this device. Check that the MAC address is the one your provider registered.");
+                ?? throw new ProviderException(Refused);
     }
 
     private static string Hex(byte[] b) => Convert.ToHexString(b);
