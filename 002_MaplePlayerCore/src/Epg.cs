@@ -16,6 +16,7 @@ namespace MaplePlayer.Core;
 // The TV guide: XMLTV programmes by channel id, and short guides by channel.
 public sealed class EpgStore
 {
+    private const string NotXmltv = "The TV guide link didn't return an XMLTV guide.";
     private readonly object gate = new();
     private Dictionary<string, List<Programme>> byEpgId = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, List<Programme>> byKey = new();
@@ -48,7 +49,7 @@ public sealed class EpgStore
         {
             using var xr = XmlReader.Create(s, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, IgnoreWhitespace = true });
             if (xr.MoveToContent() != XmlNodeType.Element || xr.Name != "tv")
-                throw new ProviderException("The TV guide link didn't return an XMLTV guide.");
+                throw new ProviderException(NotXmltv);
             xr.Read();
             while (!xr.EOF)
             {
@@ -71,7 +72,7 @@ public sealed class EpgStore
         }
         catch (Exception ex) when (ex is XmlException or InvalidDataException)
         {
-            throw new ProviderException("The TV guide link didn't return an XMLTV guide.");
+            throw new ProviderException(NotXmltv);
         }
         foreach (var list in parsed.Values) list.Sort((a, b) => a.Start.CompareTo(b.Start));
         return parsed;
