@@ -116,8 +116,8 @@ public sealed class ProfileStore
         }
         else
         {
-            // Inputs under 28 bytes throw here rather than a CryptographicException, so Load
-            // doesn't catch them.
+            // Inputs under 28 bytes can't hold nonce and tag; Load treats them as unreadable.
+            if (data.Length < 28) throw new CryptographicException("The profiles file is too short.");
             var plain = new byte[data.Length - 28];
             aes.Decrypt(data.AsSpan(0, 12), data.AsSpan(28), data.AsSpan(12, 16), plain, Entropy);
             return plain;

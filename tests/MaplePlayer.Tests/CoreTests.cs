@@ -134,6 +134,8 @@ public class RuleTests
         File.WriteAllBytes(file, RandomNumberGenerator.GetBytes(64));
         Assert.Empty(store.Load().Profiles);
         Assert.True(File.Exists(file + ".unreadable"));
+        File.WriteAllBytes(file, new byte[10]);
+        Assert.Empty(store.Load().Profiles);
         Directory.Delete(folder, true);
     }
 
