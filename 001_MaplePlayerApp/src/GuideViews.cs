@@ -38,7 +38,7 @@ public sealed class GuideRow : Control
         var winStart = GuideState.WindowStart;
         var winEnd = winStart + GuideState.Span;
         // Pixels per minute across the timeline area, floored at 1 so a narrow row still advances;
-        // e.g. 1000 wide minus a 200 name cell over a 120-minute span gives about 6.67.
+        // e.g. 1000 wide minus the 210 name cell over the 180-minute span gives about 4.39.
         double px = Math.Max(1.0, (w - GuideState.NameCell) / GuideState.Span.TotalMinutes);
         var now = DateTimeOffset.Now;
 
@@ -83,12 +83,12 @@ public sealed class GuideRow : Control
             // One pixel of inset on each side leaves a gap between adjacent blocks; the width
             // never drops below one.
             var rect = new Rect(cx + 1, 1, Math.Max(1, cw - 2), h - 2);
-            bool now0 = p.IsOnAt(now);
-            ctx.FillRectangle(now0 ? GuideState.NowCellBrush : GuideState.CellBrush, rect, 4);
+            bool onNow = p.IsOnAt(now);
+            ctx.FillRectangle(onNow ? GuideState.NowCellBrush : GuideState.CellBrush, rect, 4);
             using (ctx.PushClip(rect.Deflate(new Thickness(8, 0, 6, 0))))
             {
                 var t = GuideState.Text((p.Start < winStart ? "‹ " : "") + p.Title, 13,
-                                        Brushes.White, now0);
+                                        Brushes.White, onNow);
                 ctx.DrawText(t, new Point(rect.X + 8, 5));
                 var tm = GuideState.Text(p.Start.ToLocalTime().ToString("h:mm tt",
                                          System.Globalization.CultureInfo.CurrentCulture),
@@ -106,7 +106,7 @@ public sealed class GuideRow : Control
         }
     }
 
-    protected override void OnPointerPressed(Avalonia.Input.PointerPressedEventArgs e)
+    protected override void OnPointerPressed(PointerPressedEventArgs e)
     {
         base.OnPointerPressed(e);
         if (DataContext is not ChannelVm c) return;
