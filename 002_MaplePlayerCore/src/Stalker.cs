@@ -76,15 +76,13 @@ public sealed class StalkerSource : IProviderSource
                 ?? throw new ProviderException(Refused);
     }
 
-    private static string Hex(byte[] b) => Convert.ToHexString(b);
-
     public async Task<Playlist> LoadAsync(CancellationToken ct)
     {
         await Handshake(ct).ConfigureAwait(false);
         // Serial and device id are worked out from the MAC when the profile leaves them empty.
         var macBytes = Encoding.ASCII.GetBytes(profile.Mac);
-        var sn = profile.Serial.Length > 0 ? profile.Serial : Hex(MD5.HashData(macBytes))[..13];
-        var device = profile.DeviceId.Length > 0 ? profile.DeviceId : Hex(SHA256.HashData(macBytes));
+        var sn = profile.Serial.Length > 0 ? profile.Serial : Convert.ToHexString(MD5.HashData(macBytes))[..13];
+        var device = profile.DeviceId.Length > 0 ? profile.DeviceId : Convert.ToHexString(SHA256.HashData(macBytes));
         await Call("stb", "get_profile",
             $"&hd=1&stb_type=MAG250&sn={Uri.EscapeDataString(sn)}&device_id={Uri.EscapeDataString(device)}&device_id2={Uri.EscapeDataString(device)}",
             ct).ConfigureAwait(false);
