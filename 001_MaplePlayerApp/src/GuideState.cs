@@ -1,8 +1,10 @@
 using System;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
+using MaplePlayer.Core;
 
 namespace MaplePlayer.App
 {
@@ -15,7 +17,7 @@ namespace MaplePlayer.App
         public const double NameCell = 210;
         public static readonly TimeSpan Span = TimeSpan.FromHours(3);
 
-        public static MaplePlayer.Core.EpgStore Epg { get; set; }
+        public static EpgStore Epg { get; set; }
         /// <summary>
         /// Starts at the last half-hour boundary in local time when the class is first used, so the
         /// three-hour Span shows past and upcoming slots from the current half hour.
@@ -28,8 +30,8 @@ namespace MaplePlayer.App
         /// Passes the channel, the programme and the click count, so listeners can tell a single
         /// click from a double click.
         /// </summary>
-        public static event Action<ChannelVm, MaplePlayer.Core.Programme, int> Clicked;
-        internal static void RaiseClicked(ChannelVm ch, MaplePlayer.Core.Programme p, int clicks)
+        public static event Action<ChannelVm, Programme, int> Clicked;
+        internal static void RaiseClicked(ChannelVm ch, Programme p, int clicks)
             => Clicked?.Invoke(ch, p, clicks);
 
         public static DateTimeOffset Floor(DateTimeOffset t)
@@ -53,7 +55,7 @@ namespace MaplePlayer.App
 
         // Laid-out guide text in the current culture.
         internal static FormattedText Text(string s, double size, IBrush brush, bool bold = false)
-            => new(s, System.Globalization.CultureInfo.CurrentCulture,
+            => new(s, CultureInfo.CurrentCulture,
                    FlowDirection.LeftToRight, bold ? Bold : Face, size, brush);
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -91,7 +92,7 @@ public sealed class GuideRow : Control
                                         Brushes.White, onNow);
                 ctx.DrawText(t, new Point(rect.X + 8, 5));
                 var tm = GuideState.Text(p.Start.ToLocalTime().ToString("h:mm tt",
-                                         System.Globalization.CultureInfo.CurrentCulture),
+                                         CultureInfo.CurrentCulture),
                                          11, GuideState.Dim, false);
                 ctx.DrawText(tm, new Point(rect.X + 8, h - tm.Height - 5));
             }
@@ -133,7 +134,7 @@ public sealed class GuideHeader : Control
         double px = Math.Max(1.0, (w - GuideState.NameCell) / GuideState.Span.TotalMinutes);
 
         var day = GuideState.Text(winStart.ToLocalTime().ToString("ddd MMM d",
-                                  System.Globalization.CultureInfo.CurrentCulture),
+                                  CultureInfo.CurrentCulture),
                                   13, Brushes.White, true);
         ctx.DrawText(day, new Point(10, (h - day.Height) / 2));
 
@@ -143,7 +144,7 @@ public sealed class GuideHeader : Control
             double x = GuideState.NameCell + m * px;
             ctx.DrawLine(new Pen(GuideState.Dim, 1), new Point(x, h - 8), new Point(x, h));
             var t = GuideState.Text(winStart.AddMinutes(m).ToLocalTime().ToString("h:mm tt",
-                                    System.Globalization.CultureInfo.CurrentCulture),
+                                    CultureInfo.CurrentCulture),
                                     12, GuideState.Dim, false);
             ctx.DrawText(t, new Point(x + 6, (h - t.Height) / 2));
         }

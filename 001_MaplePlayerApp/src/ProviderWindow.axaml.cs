@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -9,7 +11,7 @@ namespace MaplePlayer.App;
 public partial class ProviderWindow : Window
 {
     private readonly Profile editing;
-    private System.Threading.CancellationTokenSource? testCts;
+    private CancellationTokenSource? testCts;
 
     public ProviderWindow() : this(null) { }
 
@@ -135,20 +137,20 @@ public partial class ProviderWindow : Window
         return profile;
     }
 
-    private async System.Threading.Tasks.Task Test()
+    private async Task Test()
     {
         Profile? profile = Collect(out string error);
         if (profile is null) { Message.Text = error; return; }
         testCts?.Cancel();
         // The local cts is kept so that, after a newer test or a close replaces or cancels
         // testCts, this run checks its own token and stays silent.
-        var cts = testCts = new System.Threading.CancellationTokenSource();
+        var cts = testCts = new CancellationTokenSource();
         TestButton.IsEnabled = false;
         Message.Foreground = Brushes.White;
         Message.Text = "Connecting…";
         try
         {
-            Playlist list = await System.Threading.Tasks.Task.Run(
+            Playlist list = await Task.Run(
                 () => ProviderFactory.Create(profile).LoadAsync(cts.Token), cts.Token);
             Message.Foreground = new SolidColorBrush(Color.Parse("#7EE2A8"));
             Message.Text = "It works: " + list.AccountInfo + ".";

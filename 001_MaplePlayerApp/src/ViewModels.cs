@@ -4,6 +4,7 @@ using MaplePlayer.Core;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -145,7 +146,7 @@ public static class LogoCache
             // One 15-second budget covers opening and reading the whole body.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             await using var s = await Http.OpenAsync(url, null, TimeSpan.FromSeconds(15), cts.Token).ConfigureAwait(false);
-            using var ms = new System.IO.MemoryStream();
+            using var ms = new MemoryStream();
             var buf = new byte[32 * 1024]; int r;
             // The cap guards against a server handing back something huge.
             while ((r = await s.ReadAsync(buf, cts.Token).ConfigureAwait(false)) > 0)
